@@ -98,6 +98,13 @@ namespace Melsatia.Update
             }
         }
 
+        /// <summary>
+        /// Every subscription shares the cache, so this does what the parameterless one does.
+        /// </summary>
+        public HttpPolicy(string subscriptionId) : this()
+        {
+        }
+
         public HttpPolicy(int concurrentUpdates)
         {
             try
@@ -129,6 +136,10 @@ namespace Melsatia.Update
         public TorrentPolicy() 
         { 
 
+        }
+
+        public TorrentPolicy(string subscriptionId) : this()
+        {
         }
 
         public override string CachePath

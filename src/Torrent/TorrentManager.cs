@@ -10,7 +10,6 @@ using log4net;
 using Melsatia.Settings;
 using Melsatia.Utilities;
 using Melsatia.XMLStore;
-using Utilities;
 
 namespace Melsatia.Update.Torrent 
 {
