@@ -39,6 +39,7 @@ namespace BitTorrent
             try
             {
                 info = new TorrentInfo(TorrentFile.Read(torrentPath), folder, parameters);
+                info.CheckPieces();
             }
             catch (Exception)
             {

@@ -64,7 +64,6 @@ namespace BitTorrent
             m_parameters = parameters;
             Files = new TorrentFileEntry[] { new TorrentFileEntry() { File = torrent.Name } };
             TotalLength = torrent.Length;
-            CheckPieces();
         }
 
         public object UserData { get; set; }
@@ -108,7 +107,7 @@ namespace BitTorrent
         /// <summary>
         /// Marks the pieces that the data file already holds, and IsComplete when it holds them all.
         /// </summary>
-        private void CheckPieces()
+        internal void CheckPieces()
         {
             m_held = new bool[m_torrent.PieceCount];
             if (!File.Exists(m_dataPath))
@@ -131,6 +130,7 @@ namespace BitTorrent
         {
             try
             {
+                CheckPieces();
                 // A client first announces to its tracker; this pause stands for that, and gives
                 // the caller time to attach its handlers.
                 Thread.Sleep(1000);
