@@ -25,8 +25,9 @@ namespace BitTorrent
                 response.GetResponseStream().CopyTo(data);
             }
             string path = Path.Combine(folder, url.Substring(url.LastIndexOf('/') + 1));
-            File.WriteAllBytes(path, data.ToArray());
-            return TorrentFile.Read(path);
+            byte[] bytes = data.ToArray();
+            File.WriteAllBytes(path, bytes);
+            return TorrentFile.Parse(bytes);
         }
 
         /// <summary>

@@ -49,6 +49,7 @@ namespace BitTorrent
         private string m_dataPath;
         private Parameters m_parameters;
         private bool[] m_held;
+        private long m_heldBytes;
         private volatile bool m_exit = false;
         private volatile HttpWebRequest m_request = null;
 
@@ -110,9 +111,9 @@ namespace BitTorrent
         internal void CheckPieces()
         {
             m_held = new bool[m_torrent.PieceCount];
+            m_heldBytes = 0;
             if (!File.Exists(m_dataPath))
                 return;
-            int count = 0;
             using (FileStream file = new FileStream(m_dataPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 for (int i = 0; i < m_held.Length; i++)
@@ -120,10 +121,10 @@ namespace BitTorrent
                     byte[] piece = new byte[PieceSize(i)];
                     file.Position = i * m_torrent.PieceLength;
                     m_held[i] = ReadFully(file, piece) && Matches(i, piece);
-                    count += m_held[i] ? 1 : 0;
+                    m_heldBytes += m_held[i] ? piece.Length : 0;
                 }
             }
-            IsComplete = count == m_held.Length;
+            IsComplete = m_heldBytes == TotalLength;
         }
 
         private void Transfer()
@@ -147,10 +148,8 @@ namespace BitTorrent
                         file.Write(piece, 0, piece.Length);
                     }
                     m_held[i] = true;
-                    long size = 0;
-                    for (int j = 0; j < m_held.Length; j++)
-                        size += m_held[j] ? PieceSize(j) : 0;
-                    TorrentPieceEventArgs args = new TorrentPieceEventArgs(size);
+                    m_heldBytes += piece.Length;
+                    TorrentPieceEventArgs args = new TorrentPieceEventArgs(m_heldBytes);
                     if (PieceUpdated != null)
                         PieceUpdated(this, args);
                     if (PieceCompleted != null)
