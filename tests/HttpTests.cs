@@ -98,9 +98,10 @@ namespace Melsatia.Update.Tests
         [Fact]
         public void ChunkedDownloadWithoutLengthCompletesAtItsRealSize()
         {
-            FetchInfo fetch = Chunked("nolength.bin", TestServer.RandomBytes(150000), false);
-            Assert.Equal(150000, fetch.FetchData.DownloadInfo.ContentLength);
-            Assert.Equal(150000, fetch.FetchData.DownloadInfo.BytesRead);
+            // larger than the 5 MB that such a download is first sized at
+            FetchInfo fetch = Chunked("nolength.bin", TestServer.RandomBytes(6000000), false);
+            Assert.Equal(6000000, fetch.FetchData.DownloadInfo.ContentLength);
+            Assert.Equal(6000000, fetch.FetchData.DownloadInfo.BytesRead);
         }
 
         [Fact]

@@ -59,6 +59,11 @@ namespace Melsatia.Update.Tests
                 fetch = Run(manager, "bad.bin");
                 Assert.Equal(DownloadStatus.ABORTED, fetch.FetchData.DownloadInfo.Status);
                 Assert.Equal("interrupted", TestServer.Calls(fetch).Last());
+
+                // a torrent named apart from its data file frees its slot, so its URL runs again
+                m_server.Serve("renamed.torrent", TestServer.MakeTorrent("got.bin", data, 65536));
+                for (int i = 0; i < 2; i++)
+                    Assert.Equal(DownloadStatus.TERMINATED, TestServer.Run(manager, m_server.Url + "renamed.torrent", m_server.Url + "got.bin").FetchData.DownloadInfo.Status);
             }
             finally
             {

@@ -26,6 +26,7 @@ namespace Melsatia.Update.Http
 			DownloadRequest dRequest = null;
 			IWebProxy proxy = null;
 			bool zeroContentLength = false;
+			m_errorStatus = DownloadStatus.ABORTED;
 
 			try 
 			{
@@ -68,7 +69,8 @@ namespace Melsatia.Update.Http
 				downInfo.Headers = m_httpWebResponse.Headers;
 				downInfo.ContentLength = m_httpWebResponse.ContentLength;
 				// ContentLength is -1 when the server sends no length. Such a download is sized at
-				// 5 MB for now and trimmed to the real size when reads stop.
+				// 5 MB for now, grows while reads go on, and is trimmed to the real size when reads
+				// stop.
 				zeroContentLength = (downInfo.ContentLength < 0);
 				if (zeroContentLength)
 					downInfo.ContentLength = 5 * Utils.MB;
@@ -96,14 +98,15 @@ namespace Melsatia.Update.Http
 				}
 				else
 				{
-					int slash = urlStr.IndexOf('/', 8);
+					// The name is the last segment of the URL's path; the query is left out.
+					string urlPath = downInfo.Url.GetLeftPart(UriPartial.Path);
+					int slash = urlPath.IndexOf('/', 8);
 					if (slash >= 0) 
 					{
-						int lastSlash = urlStr.LastIndexOf('/');
-						int lastDot = urlStr.LastIndexOf('.');
-						if (lastDot > lastSlash) 
+						int lastSlash = urlPath.LastIndexOf('/');
+						if (lastSlash < urlPath.Length - 1) 
 						{
-							file = urlStr.Substring(lastSlash + 1);
+							file = urlPath.Substring(lastSlash + 1);
 						}
 					}
 				}
@@ -155,8 +158,12 @@ namespace Melsatia.Update.Http
 				//read download if not already in cache.
 				int tries = 0;				
 				HttpWebRequest request  = WebRequest.Create(urlStr) as HttpWebRequest;
-				//request asks for a range from the last saved file position.
-				request.AddRange((int) pos, (int) downInfo.ContentLength - 1);
+				//request asks for a range from the last saved file position, open-ended when the
+				//length is unknown.
+				if (zeroContentLength)
+					request.AddRange(pos);
+				else
+					request.AddRange(pos, downInfo.ContentLength - 1);
 
 				//set proxy
 				proxy = DownloadRequest.GetProxy();
@@ -210,6 +217,8 @@ namespace Melsatia.Update.Http
 							}
 
 							downInfo.BytesRead += n;
+							if (zeroContentLength && downInfo.BytesRead >= downInfo.ContentLength)
+								downInfo.ContentLength = downInfo.BytesRead + 1;
 							fetchInfo.UpdateService.DownloadProgress(fetchInfo);
 						}
 					} while(downInfo.BytesRead < downInfo.ContentLength && !m_safeStop.StopRequested);

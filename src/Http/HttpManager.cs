@@ -69,7 +69,7 @@ namespace Melsatia.Update.Http
         {
             lock (streamLock)
             {
-                for (int iCount = 0; iCount < m_iNumOfThreads; iCount++)
+                for (int iCount = 0; null != m_httpStream && iCount < m_iNumOfThreads; iCount++)
                 {
                     if (null != m_httpStream[iCount])
                     {
@@ -91,7 +91,7 @@ namespace Melsatia.Update.Http
 
             lock(streamLock)
             {
-                for (int iCount = 0; iCount< m_iNumOfThreads; iCount++)
+                for (int iCount = 0; null != m_httpStream && iCount< m_iNumOfThreads; iCount++)
                 {
                     if (null != m_httpStream[iCount])
                     {

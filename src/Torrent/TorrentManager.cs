@@ -321,10 +321,10 @@ namespace Melsatia.Update.Torrent
 				{
 					try 
 					{						
-						// The key is built from the first file name in the torrent plus
-						// ".torrent". This matches the keys used by btComplete.
-						string key = info.Files[0].File + ".torrent";
+						// The key is the URL text after the last '/', as btError and btComplete
+						// use it.
 						IFetchInfo fInfo = info.UserData as IFetchInfo;
+						string key = fInfo.Url.AbsoluteUri.Substring(fInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
 						if (fInfo != null)
 						{
 							if (fInfo.UpdateService.CanCancel)
@@ -413,16 +413,18 @@ namespace Melsatia.Update.Torrent
 					HandleFetchRequest(fetchJob);
 
 					wait = false;
-					lock (downloaders)
+					// syncRoot is held from the count check to the wait, so a slot freed in
+					// between is not pulsed before the worker waits.
+					lock (syncRoot)
 					{
-						// With NoOfThreads downloads active, the worker waits until btError,
-						// btComplete or a failed start pulses syncRoot.
-						if (downloaders.Count == m_policy.NoOfThreads)
-						{    wait = true;    }
-					}
-					if (wait) 
-					{
-						lock (syncRoot)
+						lock (downloaders)
+						{
+							// With NoOfThreads downloads active, the worker waits until btError,
+							// btComplete or a failed start pulses syncRoot.
+							if (downloaders.Count == m_policy.NoOfThreads)
+							{    wait = true;    }
+						}
+						if (wait) 
 						{    Monitor.Wait(syncRoot);    }
 					}
 				}
@@ -570,12 +572,16 @@ namespace Melsatia.Update.Torrent
 				IFetchInfo fetchInfo = info.UserData as IFetchInfo;
 				fetchInfo.FetchData.DownloadInfo.BytesRead = e.Size;
 
-				// If the data drive has no room left, seeding stops and the job is reported as
-				// LOWSTORAGE.
+				// If the data drive has no room left, the torrent stops, its slot is freed and the
+				// job is reported as LOWSTORAGE.
 				if (!Utils.CheckFreeStorageOnMelsatiaDataDrive(0, fetchInfo.FetchData.DownloadInfo.Destination))
 				{
 					fetchInfo.FetchData.DownloadInfo.Status = DownloadStatus.LOWSTORAGE;
 					info.Exit();
+					lock (downloaders)
+						downloaders.Remove(fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1));
+					lock (syncRoot)
+						Monitor.Pulse(syncRoot);
 					fetchInfo.UpdateService.DownloadInterrupted(fetchInfo);
 				}
 				else
@@ -596,7 +602,7 @@ namespace Melsatia.Update.Torrent
             {
                 TorrentInfo info = sender as TorrentInfo;
                 IFetchInfo fetchInfo = info.UserData as IFetchInfo;
-                string key = info.Files[0].File + ".torrent";
+                string key = fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
                 TorrentPolicy policy = new TorrentPolicy(fetchInfo.SubscriptionId);
 
                 // Rejects a torrent whose file name resolves outside the cache folder, for example

@@ -147,6 +147,7 @@ namespace Melsatia.Update.Torrent
             int torid = -1;
             string TorrentURL = String.Empty;
             TorrentDownloadInfo downloadInfo = new TorrentDownloadInfo();
+            m_errorStatus = DownloadStatus.ABORTED;
 
             try
             {
@@ -274,8 +275,8 @@ namespace Melsatia.Update.Torrent
             catch (Exception e)
             {
                 LOG.Error("Error in torrent download for: " + TorrentURL, e); 
-                // LOWSTORAGE when the disk check failed; otherwise the field's starting value of
-                // ABORTED.
+                // LOWSTORAGE when this job's disk check failed; otherwise ABORTED, as set when the
+                // job began.
                 fetchJob.FetchData.DownloadInfo.Status = m_errorStatus;
                 fetchJob.FetchData.DownloadInfo.Error = e;
                 fetchJob.UpdateService.DownloadInterrupted(fetchJob);
