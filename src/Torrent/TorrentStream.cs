@@ -158,19 +158,19 @@ namespace Melsatia.Update.Torrent
                 // A new policy per job, because the cache path and timeout follow the job's
                 // subscription.
                 m_policy = new TorrentPolicy(fetchJob.SubscriptionId);
-                ((DownloadPolicy)m_policy).TimeOut = m_TimeOut;
+                m_policy.TimeOut = m_TimeOut;
 
                 //notify
                 fetchJob.UpdateService.DownloadStarted(fetchJob);
 
                 
-                if (!Directory.Exists(((DownloadPolicy)m_policy).CachePath))
+                if (!Directory.Exists(m_policy.CachePath))
                 {
-                    Directory.CreateDirectory(((DownloadPolicy)m_policy).CachePath);
+                    Directory.CreateDirectory(m_policy.CachePath);
                 }
 
                 TorrentURL = fetchJob.Url.AbsoluteUri;                
-                torid = P2P.BTDownloader.Instance.getTorrent(TorrentURL, ((DownloadPolicy)m_policy).CachePath);
+                torid = P2P.BTDownloader.Instance.getTorrent(TorrentURL, m_policy.CachePath);
 
                 LOG.Info("Starting torrent download for: " + TorrentURL + ", ID: " + torid); 
                 
@@ -208,7 +208,7 @@ namespace Melsatia.Update.Torrent
 
                     // Zero extra bytes are required; the check only fails when the cache drive
                     // itself reports no free space.
-                    if (!Utils.CheckFreeStorageOnMelsatiaDataDrive(0, ((DownloadPolicy)m_policy).CachePath))
+                    if (!Utils.CheckFreeStorageOnMelsatiaDataDrive(0, m_policy.CachePath))
                     {
                         m_errorStatus = DownloadStatus.LOWSTORAGE;
                         throw new Exception("Insufficient disk space");
@@ -226,7 +226,7 @@ namespace Melsatia.Update.Torrent
                     // No-progress timeout in one-second polls: the default 120000 ms gives 120
                     // consecutive polls with no new bytes. The count grows by one each poll, so
                     // the equality test is hit exactly once before the throw.
-                    if (seconds == ((DownloadPolicy)m_policy).TimeOut/1000)
+                    if (seconds == m_policy.TimeOut/1000)
                     {
                         downloadInfo.Status = DownloadStatus.ABORTED;
                         throw new Exception("Download Timed Out");
