@@ -247,7 +247,7 @@ namespace Melsatia.Update.Torrent
 				throw new Exception("Undefined Fetchtype");
 			}
 
-			Melsatia.Utilities.SafeThread safeThread = new Melsatia.Utilities.SafeThread("TorrentDownloadThread", new ThreadStart(downloader));
+			SafeThread safeThread = new SafeThread("TorrentDownloadThread", new ThreadStart(downloader));
 			downloaderThread = new Thread(new ThreadStart(safeThread.WrapThread));
 			downloaderThread.Name = "TorrentDownloadThread";
 			downloaderThread.Start();
@@ -407,7 +407,7 @@ namespace Melsatia.Update.Torrent
 			bool wait = false;
 			do 
 			{
-				fetchJob = Dequeue() as IFetchInfo;
+				fetchJob = Dequeue();
 				if(fetchJob != null) 
 				{
 					HandleFetchRequest(fetchJob);
@@ -482,7 +482,7 @@ namespace Melsatia.Update.Torrent
 					btParams.proxy = proxy;
 
                     // The last argument is true only when P2P is set to OFF.
-                    info = BitTorrent.Torrent.Download(tFile, policy.CachePath, btParams, fetchjob.FallbackUrls, (MelsatiaAppSettings.Instance.P2PState == P2PStateEnum.OFF ? true : false));
+                    info = BitTorrent.Torrent.Download(tFile, policy.CachePath, btParams, fetchjob.FallbackUrls, MelsatiaAppSettings.Instance.P2PState == P2PStateEnum.OFF);
 
 					if (info == null) 
 					{
