@@ -88,7 +88,6 @@ namespace Melsatia.Update.Http
 				byte[] buffer = new byte[bufSize];
 				int n = 0;
 
-				string urlStr = downInfo.Url.AbsoluteUri;
 				string file = null;
 				if (fetchInfo.UpdateService.ServiceID == "Melsatia.MySiteManager")
 				{
@@ -157,7 +156,7 @@ namespace Melsatia.Update.Http
 
 				//read download if not already in cache.
 				int tries = 0;				
-				HttpWebRequest request  = WebRequest.Create(urlStr) as HttpWebRequest;
+				HttpWebRequest request  = WebRequest.Create(downInfo.Url.AbsoluteUri) as HttpWebRequest;
 				//request asks for a range from the last saved file position, open-ended when the
 				//length is unknown.
 				if (zeroContentLength)
