@@ -24,7 +24,6 @@ namespace Melsatia.Update.Torrent
         protected static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         public TorrentStream(IDownloadManager downloadManager)
-            : base()
         {
             m_downloadManager = downloadManager;
         }
