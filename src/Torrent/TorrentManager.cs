@@ -321,10 +321,8 @@ namespace Melsatia.Update.Torrent
 				{
 					try 
 					{						
-						// The key is the URL text after the last '/', as btError and btComplete
-						// use it.
 						IFetchInfo fInfo = info.UserData as IFetchInfo;
-						string key = fInfo.Url.AbsoluteUri.Substring(fInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
+						string key = GetKey(fInfo);
 						if (fInfo != null)
 						{
 							if (fInfo.UpdateService.CanCancel)
@@ -445,7 +443,7 @@ namespace Melsatia.Update.Torrent
 				fetchjob.UpdateService.DownloadStarted(fetchjob);
 				// The key is the URL text after the last '/'. For example, ".../a/b.torrent" gives
 				// "b.torrent".
-				key = fetchjob.Url.AbsoluteUri.Substring(fetchjob.Url.AbsoluteUri.LastIndexOf('/') + 1);
+				key = GetKey(fetchjob);
 
                 // A torrent already seeding this file is reused instead of fetching the torrent
                 // file again. IsSeeded removes it from the seeders first.
@@ -535,7 +533,7 @@ namespace Melsatia.Update.Torrent
                 else
                     fetchInfo.FetchData.DownloadInfo.Error = e.Exception;
 
-                key = fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
+                key = GetKey(fetchInfo);
                 lock (downloaders)
                     downloaders.Remove(key);
             }
@@ -579,7 +577,7 @@ namespace Melsatia.Update.Torrent
 					fetchInfo.FetchData.DownloadInfo.Status = DownloadStatus.LOWSTORAGE;
 					info.Exit();
 					lock (downloaders)
-						downloaders.Remove(fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1));
+						downloaders.Remove(GetKey(fetchInfo));
 					lock (syncRoot)
 						Monitor.Pulse(syncRoot);
 					fetchInfo.UpdateService.DownloadInterrupted(fetchInfo);
@@ -602,7 +600,7 @@ namespace Melsatia.Update.Torrent
             {
                 TorrentInfo info = sender as TorrentInfo;
                 IFetchInfo fetchInfo = info.UserData as IFetchInfo;
-                string key = fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
+                string key = GetKey(fetchInfo);
                 TorrentPolicy policy = new TorrentPolicy(fetchInfo.SubscriptionId);
 
                 // Rejects a torrent whose file name resolves outside the cache folder, for example
@@ -648,6 +646,14 @@ namespace Melsatia.Update.Torrent
                 LOG.Error("problem in btComplete", ex);
             }
 
+		}
+
+		/// <summary>
+		/// The key of a job in downloaders and inprocessDownloaders: the URL text after the last '/'.
+		/// </summary>
+		private static string GetKey(IFetchInfo fetchInfo)
+		{
+			return fetchInfo.Url.AbsoluteUri.Substring(fetchInfo.Url.AbsoluteUri.LastIndexOf('/') + 1);
 		}
 
 		/// <summary>
